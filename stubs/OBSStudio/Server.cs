@@ -124,6 +124,7 @@ namespace OBSStudio
             }
             catch (Exception)
             {
+                // The connection broke or the server stopped.
             }
             lock (this) clients.Remove(client);
         }
