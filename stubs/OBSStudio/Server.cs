@@ -187,6 +187,7 @@ namespace OBSStudio
                     case "StreamStarted":
                         state["streaming"] = true;
                         streamStart = DateTime.Now;
+                        streamTimer?.Dispose();
                         streamTimer = new Timer(t => Event("StreamStatus", null), null, 0, 2000);
                         break;
                     case "StreamStopping": streamTimer?.Dispose(); break;
