@@ -60,7 +60,7 @@ namespace lanleNia
         [自分("を")]
         public void 接続する([へ]string ホスト, [として]string パスワード)
         {
-            ホスト = "ws://" + ホスト;
+            if (!ホスト.Contains("://")) ホスト = "ws://" + ホスト;
             try
             {
                 OBS.Connect(ホスト, パスワード);

@@ -69,7 +69,7 @@ namespace Tests
         {
             Expect("切断した", () => obs.切断する());
             Assert.False(obs.接続中);
-            obs.接続する("localhost:" + port, "secret");
+            obs.接続する("ws://localhost:" + port, "secret");
             Expect("切断した", () => server.Stop());
             Assert.False(obs.接続中);
         }
