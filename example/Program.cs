@@ -37,7 +37,8 @@ namespace Example
                 Say(ex.Message);
                 return;
             }
-            Say("接続中", obs.接続中, "OBSバージョン", obs.OBSバージョン, "シーン名", obs.シーン名);
+            Say("接続中", obs.接続中, "OBSバージョン", obs.OBSバージョン, "シーン名", obs.シーン名,
+                "シーンコレクション名", obs.シーンコレクション名, "プロファイル名", obs.プロファイル名);
             List();
             string line;
             while ((line = Console.ReadLine()) != null)

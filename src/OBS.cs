@@ -19,8 +19,8 @@ namespace lanleNia
         private int DroppedFrames = 0; //ドロップフレーム
         private int TotalFrames = 0; //配信中の合計フレーム数
         /// <summary>
-        /// These strings start as 「不明」 and keep their last value after disconnect; only the state
-        /// handlers overwrite them.
+        /// These strings start as 「不明」 and keep their last value after disconnect; only the connect
+        /// and state handlers overwrite them.
         /// </summary>
         private string StreamingState = "不明"; //配信状態
         private string RecordingState = "不明"; //録画状態
@@ -203,7 +203,9 @@ namespace lanleNia
             // On connect the stored states are still "不明" because OBS only pushes changes, so the
             // current streaming, recording and virtual-camera states are read once and replayed
             // through the same handlers; scripts therefore receive the change events immediately
-            // after connecting.
+            // after connecting. The scene collection and profile names are read as well.
+            SceneCollectionName = OBS.GetCurrentSceneCollection();
+            ProfileName = OBS.GetCurrentProfile();
             var v = OBS.GetStreamingStatus();
             if (v.IsStreaming)
             {
@@ -267,8 +269,7 @@ namespace lanleNia
 
         private void OBS_SceneCollectionChanged(object sender, EventArgs e)
         {
-            // The event carries no name, so the current collection is queried; until the first
-            // change after construction 「不明」 remains.
+            // The event carries no name, so the current collection is queried.
             SceneCollectionName = OBS.GetCurrentSceneCollection();
             シーンコレクションが変更された?.Invoke(sender, EventArgs.Empty);
             return;
@@ -281,7 +282,7 @@ namespace lanleNia
 
         private void OBS_ProfileChanged(object sender, EventArgs e)
         {
-            // Same as the scene collection: ProfileName stays 「不明」 until a profile change arrives.
+            // Same as the scene collection: the current profile is queried.
             ProfileName = OBS.GetCurrentProfile();
             プロファイルが変更された?.Invoke(sender, EventArgs.Empty);
             return;

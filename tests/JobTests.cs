@@ -107,6 +107,7 @@ namespace Tests
         [Fact]
         public void SceneCollectionAndProfileFollowTheirEvents()
         {
+            Assert.Equal(new[] { "いつもの", "標準" }, new[] { obs.シーンコレクション名, obs.プロファイル名 });
             Expect("シーンコレクションが変更された", () => server.Type("SceneCollectionChanged 特番"));
             Expect("プロファイルが変更された", () => server.Type("ProfileChanged 配信用"));
             Assert.Equal("特番", obs.シーンコレクション名);
