@@ -323,27 +323,25 @@ namespace lanleNia
         {
             // Any OutputState outside the four handled values maps to 「不明」, matching the initial
             // field value.
-            string S = "";
             switch (newState)
             {
                 case OBSWebsocketDotNet.Types.OutputState.Starting:
-                    S = "配信開始中";
+                    StreamingState = "配信開始中";
                     break;
                 case OBSWebsocketDotNet.Types.OutputState.Started:
-                    S = "配信中";
+                    StreamingState = "配信中";
                     break;
                 case OBSWebsocketDotNet.Types.OutputState.Stopping:
-                    S = "配信停止中";
+                    StreamingState = "配信停止中";
                     break;
                 case OBSWebsocketDotNet.Types.OutputState.Stopped:
-                    S = "配信停止";
+                    StreamingState = "配信停止";
                     break;
                 default:
-                    S = "不明";
+                    StreamingState = "不明";
                     break;
             }
 
-            StreamingState = S;
             配信状態が変化した?.Invoke(sender, EventArgs.Empty);
             return;
         }
@@ -355,27 +353,25 @@ namespace lanleNia
 
         private void OBS_RecordingStateChanged(OBSWebsocketDotNet.OBSWebsocket sender, OBSWebsocketDotNet.Types.OutputState newState)
         {
-            string S = "";
             switch (newState)
             {
                 case OBSWebsocketDotNet.Types.OutputState.Starting:
-                    S = "録画開始中";
+                    RecordingState = "録画開始中";
                     break;
                 case OBSWebsocketDotNet.Types.OutputState.Started:
-                    S = "録画中";
+                    RecordingState = "録画中";
                     break;
                 case OBSWebsocketDotNet.Types.OutputState.Stopping:
-                    S = "録画停止中";
+                    RecordingState = "録画停止中";
                     break;
                 case OBSWebsocketDotNet.Types.OutputState.Stopped:
-                    S = "録画停止";
+                    RecordingState = "録画停止";
                     break;
                 default:
-                    S = "不明";
+                    RecordingState = "不明";
                     break;
             }
 
-            RecordingState = S;
             録画状態が変化した?.Invoke(sender, EventArgs.Empty);
             return;
         }
