@@ -206,8 +206,8 @@ namespace lanleNia
             // after connecting. The scene collection and profile names are read as well.
             SceneCollectionName = OBS.GetCurrentSceneCollection();
             ProfileName = OBS.GetCurrentProfile();
-            var v = OBS.GetStreamingStatus();
-            if (v.IsStreaming)
+            var outputStatus = OBS.GetStreamingStatus();
+            if (outputStatus.IsStreaming)
             {
                 OBS_StreamingStateChanged(OBS, OBSWebsocketDotNet.Types.OutputState.Started);
             }
@@ -215,7 +215,7 @@ namespace lanleNia
             {
                 OBS_StreamingStateChanged(OBS, OBSWebsocketDotNet.Types.OutputState.Stopped);
             }
-            if (v.IsRecording)
+            if (outputStatus.IsRecording)
             {
                 OBS_RecordingStateChanged(OBS, OBSWebsocketDotNet.Types.OutputState.Started);
             }
